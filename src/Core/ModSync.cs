@@ -62,9 +62,9 @@ public sealed class ModSync(string gameDataDir)
                 {
                     ct.ThrowIfCancellationRequested();
                     progress.Report(new("Проверяем файлы", pack.Name, Percent(done, total), ""));
-                    var path = Path.Combine(_mods, pack.Name, rel);
-                    if (!File.Exists(path) || HashFile(path) != sha) { fetch.Add(pack); break; }
-                    done += new FileInfo(path).Length;
+                    var file = new FileInfo(Path.Combine(_mods, pack.Name, rel));
+                    if (!file.Exists || HashFile(file.FullName) != sha) { fetch.Add(pack); break; }
+                    done += file.Length;
                 }
         }
 
