@@ -17,6 +17,8 @@ public partial class MainWindowViewModel : ObservableObject
     private readonly AppSettings _settings = AppSettings.Load();
     private Manifest? _manifest;
     private CancellationTokenSource? _cts;
+    // Подсказка о переезде на новую папку модов: CheckWarnings показывает её рядом со своими.
+    private string _moveWarning = "";
 
     [ObservableProperty] private Screen _screen;
 
@@ -114,7 +116,7 @@ public partial class MainWindowViewModel : ObservableObject
         // or when the same path is typed differently.
         if (!string.IsNullOrEmpty(oldData) && !string.Equals(Path.GetFullPath(oldData), Path.GetFullPath(data), StringComparison.OrdinalIgnoreCase)
             && Directory.Exists(Path.Combine(oldData, "mods")))
-            Warning = $"Моды скачаются в новую папку заново. Старую папку {oldData} можно удалить.";
+            Warning = _moveWarning = $"Моды скачаются в новую папку заново. Старую папку {oldData} можно удалить.";
         _settings.GameDir = dir;
         if (!string.IsNullOrEmpty(oldData) && !string.Equals(Path.GetFullPath(oldData), Path.GetFullPath(data), StringComparison.OrdinalIgnoreCase))
         {
@@ -220,6 +222,8 @@ public partial class MainWindowViewModel : ObservableObject
     private void CheckWarnings()
     {
         var warnings = new List<string>();
+        if (_moveWarning != "") warnings.Add(_moveWarning);
+        _moveWarning = "";
         var gameBuild = GameInstall.InstalledBuild(_settings.GameDir);
         if (_manifest?.ClientBuild != null && gameBuild != null && gameBuild != _manifest.ClientBuild)
             warnings.Add($"Версия игры ({gameBuild}) не совпадает с сервером ({_manifest.ClientBuild}). Скорее всего, Steam обновил игру: напиши админу.");
