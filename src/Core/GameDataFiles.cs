@@ -32,9 +32,9 @@ public static class GameDataFiles
                 foreach (var file in Directory.EnumerateFiles(src, "*", SearchOption.AllDirectories))
                 {
                     var rel = Path.GetRelativePath(src, file);
-                    var to2 = Path.Combine(dst, rel);
-                    Directory.CreateDirectory(Path.GetDirectoryName(to2)!);
-                    File.Copy(file, to2);
+                    var target = Path.Combine(dst, rel);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    File.Copy(file, target);
                     copied++;
                 }
             }
